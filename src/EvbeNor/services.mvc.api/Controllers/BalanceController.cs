@@ -8,12 +8,9 @@ using System.Web.Http.Cors;
 using domain.client.Helper;
 using domain.files;
 using global.helper.Api;
-using global.helper.Data;
 using global.helper.Excel;
-using global.Validator;
 using global.helper.Format;
 using System.Net.Http;
-using global.helper.Date;
 
 namespace services.mvc.api.Controllers
 {

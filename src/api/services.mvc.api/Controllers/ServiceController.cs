@@ -272,7 +272,7 @@ namespace services.mvc.api.Controllers
         [Route("v1/Service/Upload/{id?}")]
         [Route("api/Service/Upload/{id?}")]
         [HttpPost]
-        public IHttpActionResult Upload(string id)
+        public IHttpActionResult Upload(string id = null)
         {
 
             List<ErrorResult.Error> errores = new List<ErrorResult.Error>();

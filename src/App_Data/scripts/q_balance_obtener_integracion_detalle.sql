@@ -1,0 +1,1 @@
+SELECT ITEM, CUENTA, DEBE, HABER FROM balance.integracion_detalle WHERE ID_INTEGRACION = @id ORDER BY ITEM

@@ -1,0 +1,1 @@
+SELECT ID, FEC_CREAC, CONTENIDO, IND_ESTADO, ID_REF FROM balance.integracion WHERE ID = @id

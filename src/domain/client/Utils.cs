@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using domain.client.Helper;
+using global.helper.Excel;
+
+namespace domain.client
+{
+    public class Utils
+    {
+        public static List<ClientResponse> ExecuteOrThrow(ClientRequest request)
+        {
+            List<ClientResponse> response = request.Execute();
+            if (request.errores.Count != 0)
+            {
+                throw new Exception(string.Join(" ", request.errores.Select(e => e.message)));
+            }
+            return response;
+        }
+
+        public static Stream GetQueryToExcelDownload(string script, Dictionary<string, object> parameters)
+        {
+            ClientRequest request = new ClientRequest();
+            request.petitions.Add(new ClientRequest.Petition());
+            request.petitions[0].add_item("script", script, "value");
+            foreach (KeyValuePair<string, object> parameter in parameters)
+            {
+                request.petitions[0].add_item(parameter.Key, parameter.Value, "value");
+            }
+            return ExcelWriter.Write(ExecuteOrThrow(request)[0].rows);
+        }
+    }
+}
