@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace tests
 {
     // Drives the running service (start.sh) over HTTP and reads its database with psql.
