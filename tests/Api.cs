@@ -74,11 +74,12 @@ namespace tests
 
         public static string Sql(string query)
         {
-            ProcessStartInfo info = new ProcessStartInfo("psql", new[] { "-h", "127.0.0.1", "-U", "servicesmvc", "-d", "servicesmvc", "-qAt", "-F", "|", "-c", query })
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
+            return Run("psql", "-h", "127.0.0.1", "-U", "servicesmvc", "-d", "servicesmvc", "-qAt", "-F", "|", "-c", query);
+        }
+
+        public static string Run(string program, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, args) { RedirectStandardOutput = true, RedirectStandardError = true };
             info.Environment["PGPASSWORD"] = "servicesmvc";
             using Process process = Process.Start(info);
             string output = process.StandardOutput.ReadToEnd();

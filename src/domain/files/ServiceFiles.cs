@@ -7,17 +7,21 @@ namespace domain.files
 {
     public class ServiceFiles
     {
-        public static FileResult Upload(byte[] bytes, string filename, string directory = null)
+        public static FileResult Upload(byte[] bytes, string filename, string directory = null, string token = null)
         {
-            FileResult file = new FileResult { token = Guid.NewGuid().ToString(), nameFile = filename, length = bytes.Length, content = bytes };
+            FileResult file = new FileResult { token = token ?? Guid.NewGuid().ToString(), nameFile = filename, length = bytes.Length, content = bytes };
             ClientRequest request = new ClientRequest { connectTo = "SRVSQL_FILE" };
-            request.petitions.Add(new ClientRequest.Petition { type = 1, table = "W_ARCHIVO" });
-            request.petitions[0].add_item("TOKEN", file.token, "value");
-            request.petitions[0].add_item("NOMBRE", filename, "value");
-            request.petitions[0].add_item("LONGITUD", file.length, "value");
-            request.petitions[0].add_item("CONTENIDO", bytes, "value");
-            request.petitions[0].add_item("DIRECTORIO", directory, "value");
-            request.petitions[0].add_item("FEC_CREAC", DateTime.Now, "value");
+            request.petitions.Add(new ClientRequest.Petition());
+            request.petitions[0].add_item("script", "q_gbl_eliminar_w_archivo", "value");
+            request.petitions[0].add_item("token", file.token, "value");
+            ClientRequest.Petition archivo = new ClientRequest.Petition { type = 1, table = "W_ARCHIVO" };
+            archivo.add_item("TOKEN", file.token, "value");
+            archivo.add_item("NOMBRE", filename, "value");
+            archivo.add_item("LONGITUD", file.length, "value");
+            archivo.add_item("CONTENIDO", bytes, "value");
+            archivo.add_item("DIRECTORIO", directory, "value");
+            archivo.add_item("FEC_CREAC", DateTime.Now, "value");
+            request.petitions.Add(archivo);
             ExecuteOrThrow(request);
             return file;
         }
