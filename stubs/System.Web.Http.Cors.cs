@@ -25,13 +25,8 @@ namespace System.Web.Http.Cors
         {
             response.Headers.Add("Access-Control-Allow-Origin", origins);
             if (request.Method != HttpMethod.Options) return;
-            response.Headers.Add("Access-Control-Allow-Methods", Allowed(methods, request, "Access-Control-Request-Method"));
-            response.Headers.Add("Access-Control-Allow-Headers", Allowed(headers, request, "Access-Control-Request-Headers"));
-        }
-
-        static string Allowed(string policy, HttpRequestMessage request, string requested)
-        {
-            return policy == "*" && request.Headers.Contains(requested) ? string.Join(",", request.Headers.GetValues(requested)) : policy;
+            response.Headers.Add("Access-Control-Allow-Methods", methods);
+            response.Headers.Add("Access-Control-Allow-Headers", headers);
         }
     }
 

@@ -13,9 +13,9 @@ namespace tests
     {
         public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/") };
 
-        public static HttpResponseMessage Post(string url, string body, string type = "application/json")
+        public static HttpResponseMessage Post(string url, string body)
         {
-            return Http.PostAsync(url, new StringContent(body, Encoding.UTF8, type)).Result;
+            return Http.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json")).Result;
         }
 
         public static HttpResponseMessage PostJson(string url, object body)

@@ -5,12 +5,14 @@ using static tests.Api;
 
 namespace tests
 {
-    public class EFacturacionTests : IClassFixture<EFacturacionTests.Emision>
+    public class EFacturacionTests(EFacturacionTests.Emision e) : IClassFixture<EFacturacionTests.Emision>
     {
         public class Emision
         {
             public readonly int Emisor = Random.Shared.Next(1000, 1000000);
-            public readonly string Ruc = "20" + Random.Shared.Next(100000000, 999999999);
+            public readonly string Ruc = Digito("20" + Random.Shared.Next(10000000, 99999999));
+
+            static string Digito(string ruc) => ruc + (11 - ruc.Select((c, i) => (c - '0') * ("5432765432"[i] - '0')).Sum() % 11) % 10;
             public readonly JsonElement[] Procesado;
 
             public Emision()
@@ -39,13 +41,6 @@ namespace tests
             {
                 return new { type = 1, table, items = columnas.Prepend(("ID_EMISOR", Emisor)).Select(c => Item(c.name, c.value)) };
             }
-        }
-
-        readonly Emision e;
-
-        public EFacturacionTests(Emision e)
-        {
-            this.e = e;
         }
 
         string Fila(int id, string columnas)

@@ -22,9 +22,7 @@ namespace tests
             preflight.Headers.Add("Access-Control-Request-Headers", "content-type");
             HttpResponseMessage response = Http.SendAsync(preflight).Result;
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            Assert.Equal("POST", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
-            Assert.Equal("content-type", response.Headers.GetValues("Access-Control-Allow-Headers").Single());
+            Assert.Equal("* * *", string.Join(" ", new[] { "Origin", "Methods", "Headers" }.Select(h => response.Headers.GetValues("Access-Control-Allow-" + h).Single())));
 
             response = Post("v1/Balance/ProcesarInformacionPorId/999999", "");
             Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());

@@ -117,18 +117,11 @@ namespace tests
         }
 
         [Fact]
-        public void Excel_downloads_hold_the_script_rows()
+        public void DownloadTemplate_sends_the_script_rows_as_xlsx()
         {
             HttpResponseMessage template = Get("api/Service/DownloadTemplate/plantilla_conciliacion/extracto/001");
             Assert.Equal("extracto.xlsx", template.Content.Headers.ContentDisposition.FileName);
             Assert.Contains("Descripción del movimiento", XlsxText(template.Bytes()));
-
-            int id = BalanceTests.Integrar("[{\"cuenta\":\"104\",\"debe\":9,\"haber\":0},{\"cuenta\":\"421\",\"debe\":0,\"haber\":9}]");
-            Post($"v1/Balance/ProcesarInformacionPorId/{id}", "");
-            HttpResponseMessage excel = Http.PostAsync("api/Service/DownloadExcel/q_balance_obtener_integracion_detalle",
-                new FormUrlEncodedContent(new Dictionary<string, string> { { "id", id.ToString() }, { "namefile", "detalle" } })).Result;
-            Assert.StartsWith("detalle_", excel.Content.Headers.ContentDisposition.FileName);
-            Assert.Matches("<t>104</t>.*<t>421</t>", XlsxText(excel.Bytes()));
         }
 
         [Fact]
@@ -165,11 +158,13 @@ namespace tests
         }
 
         [Fact]
-        public void Conciliacion_replaces_the_movements_of_the_period_with_the_statement()
+        public void Conciliacion_replaces_the_movements_of_the_period_with_the_statement_downloaded_as_excel()
         {
             Sql($"INSERT INTO CONCILIACION_MOVIMIENTO VALUES ('{Empresa}', 2026, 1, 'BCP', '191', 1, '2026-01-05', 'Deposito', 100), ('{Empresa}', 2026, 1, 'BCP', '191', 2, '2026-01-09', 'Cheque', -40.5), ('{Empresa}', 2026, 2, 'BCP', '191', 1, '2026-02-01', 'Viejo', 1)");
-            byte[] statement = Http.PostAsync("api/Service/DownloadExcel/q_conciliacion_obtener_movimientos", new FormUrlEncodedContent(new Dictionary<string, string>
-                { { "empresa", Empresa }, { "anio", "2026" }, { "mes", "1" }, { "banco", "BCP" }, { "cuenta", "191" } })).Result.Bytes();
+            HttpResponseMessage excel = Http.PostAsync("api/Service/DownloadExcel/q_conciliacion_obtener_movimientos", new FormUrlEncodedContent(new Dictionary<string, string>
+                { { "empresa", Empresa }, { "anio", "2026" }, { "mes", "1" }, { "banco", "BCP" }, { "cuenta", "191" }, { "namefile", "extracto" } })).Result;
+            Assert.StartsWith("extracto_", excel.Content.Headers.ContentDisposition.FileName);
+            byte[] statement = excel.Bytes();
 
             HttpResponseMessage response = Get($"api/Service/ProcesarFormatoConciliacion/{Empresa}/2026/2/BCP/191/{Token(statement, "extracto.xlsx")}");
             Assert.Equal("Se cargaron 2 movimientos.", response.Json().GetString());

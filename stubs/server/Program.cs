@@ -9,7 +9,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
@@ -17,14 +16,6 @@ using System.Xml.Linq;
 
 public class Program
 {
-    public class TipoCambio
-    {
-        public string fecha;
-        public string moneda;
-        public decimal compra;
-        public decimal venta;
-    }
-
     static readonly Dictionary<string, string> estados = new Dictionary<string, string>();
     static readonly Dictionary<string, string[]> tickets = new Dictionary<string, string[]>();
 
@@ -52,7 +43,9 @@ public class Program
         switch (request.Url.AbsolutePath)
         {
             case "/sbs/tipocambio":
-                return Json(TiposCambio(request.QueryString["inicio"], request.QueryString["fin"]));
+                return Encoding.UTF8.GetBytes("[" + string.Join(",", File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sbs.csv")).Select(line => line.Split(','))
+                    .Where(f => string.CompareOrdinal(f[0], request.QueryString["inicio"]) >= 0 && string.CompareOrdinal(f[0], request.QueryString["fin"]) <= 0)
+                    .Select(f => $"{{\"fecha\":\"{f[0]}\",\"moneda\":\"{f[1]}\",\"compra\":{f[2]},\"venta\":{f[3]}}}")) + "]");
             case "/sunat/billService":
                 return Encoding.UTF8.GetBytes(BillService(XDocument.Load(request.InputStream)));
             case "/sunat/validarcomprobante":
@@ -148,22 +141,6 @@ public class Program
             cdr.Save(entry);
         }
         return Convert.ToBase64String(zip.ToArray());
-    }
-
-    static List<TipoCambio> TiposCambio(string inicio, string fin)
-    {
-        return File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sbs.csv"))
-            .Select(line => line.Split(','))
-            .Where(f => string.CompareOrdinal(f[0], inicio) >= 0 && string.CompareOrdinal(f[0], fin) <= 0)
-            .Select(f => new TipoCambio { fecha = f[0], moneda = f[1], compra = decimal.Parse(f[2], System.Globalization.CultureInfo.InvariantCulture), venta = decimal.Parse(f[3], System.Globalization.CultureInfo.InvariantCulture) })
-            .ToList();
-    }
-
-    static byte[] Json<T>(T value)
-    {
-        MemoryStream stream = new MemoryStream();
-        new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
-        return stream.ToArray();
     }
 
     static void Answer(HttpListenerContext context, int status, byte[] body)

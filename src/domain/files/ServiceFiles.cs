@@ -33,16 +33,12 @@ namespace domain.files
 
         public static FileResult Download(string id, string connectTo, string table)
         {
-            ClientRequest request = new ClientRequest { connectTo = connectTo };
-            request.petitions.Add(new ClientRequest.Petition());
-            request.petitions[0].add_item("script", "q_gbl_obtener_" + table.ToLower(), "value");
-            request.petitions[0].add_item("token", id, "value");
-            List<ClientResponse> response = ExecuteOrThrow(request);
-            if (response[0].rowsCount == 0)
+            List<Dictionary<string, object>> response = Query("q_gbl_obtener_" + table.ToLower(), new Dictionary<string, object> { { "token", id } }, connectTo);
+            if (response.Count == 0)
             {
                 throw new KeyNotFoundException($"No existe el archivo {id}.");
             }
-            Dictionary<string, object> row = response[0].rows[0];
+            Dictionary<string, object> row = response[0];
             byte[] content = (byte[])row["CONTENIDO"];
             return new FileResult { token = id, nameFile = row["NOMBRE"].ToString(), length = content.Length, content = content };
         }

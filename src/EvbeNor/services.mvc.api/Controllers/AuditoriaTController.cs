@@ -8,9 +8,7 @@ using System.Web.Http;
 using System.Web.UI.WebControls;
 using domain.client.Helper;
 using domain.files;
-using global.Bigdata;
 using global.helper.Api;
-using global.helper.Data;
 using System.Web.Http.Cors;
 
 namespace services.mvc.api.Controllers
@@ -22,7 +20,7 @@ namespace services.mvc.api.Controllers
         [HttpGet, HttpPost]
         [Route("v1/AuditoriaT/ValidacionPLE/{empresa}/{libro}/{anio}/{desde}/{hasta}/{checklist?}")]
         [Route("api/AuditoriaT/ValidacionPLE/{empresa}/{libro}/{anio}/{desde}/{hasta}/{checklist?}")]
-        public IHttpActionResult ValidacionPLE(String empresa, String libro, String anio, String desde, String hasta,String checklist)
+        public IHttpActionResult ValidacionPLE(String empresa, String libro, String anio, String desde, String hasta,String checklist = null)
         {
             var task = new Task(() =>
             {
@@ -72,7 +70,7 @@ namespace services.mvc.api.Controllers
         [HttpGet, HttpPost]
         [Route("v1/AuditoriaT/ValidarComprobanteSunatPeriodo/{empresa}/{libro}/{anio}/{mesini}/{mesfin}/{checklist?}")]
         [Route("api/AuditoriaT/ValidarComprobanteSunatPeriodo/{empresa}/{libro}/{anio}/{mesini}/{mesfin}/{checklist?}")]
-        public IHttpActionResult ValidarComprobanteSunatPeriodo(String empresa, String libro, String anio, String mesini, String mesfin,String checklist)
+        public IHttpActionResult ValidarComprobanteSunatPeriodo(String empresa, String libro, String anio, String mesini, String mesfin,String checklist = null)
         {
             var task = new Task(() =>
             {
@@ -85,7 +83,7 @@ namespace services.mvc.api.Controllers
         [HttpGet, HttpPost]
         [Route("v1/AuditoriaT/GenerarConceptosComprobante/{empresa}/{libro}/{anio}/{mesini}/{mesfin}/{checklist?}")]
         [Route("api/AuditoriaT/GenerarConceptosComprobante/{empresa}/{libro}/{anio}/{mesini}/{mesfin}/{checklist?}")]
-        public IHttpActionResult GenerarConceptosComprobante(String empresa, String libro, String anio, String mesini, String mesfin, String checklist)
+        public IHttpActionResult GenerarConceptosComprobante(String empresa, String libro, String anio, String mesini, String mesfin, String checklist = null)
         {
             var task = new Task(() =>
             {

@@ -99,8 +99,6 @@ namespace domain.client.Helper
                     case 2:
                         response.rowsCount = Command(db, $"UPDATE {table} SET {string.Join(", ", items.Select((i, n) => $"{i.name} = @p{n}"))} WHERE {condition}", items).ExecuteNonQuery();
                         break;
-                    default:
-                        throw new NotSupportedException($"Tipo de petición {type} no soportado.");
                 }
             }
 

@@ -18,16 +18,12 @@ namespace usecase.balance.v1
 
         public static void ProcesarInformacionPorId(string id)
         {
-            ClientRequest consulta = new ClientRequest { connectTo = "SRVSQL_MISC" };
-            consulta.petitions.Add(new ClientRequest.Petition());
-            consulta.petitions[0].add_item("script", "q_balance_obtener_integracion_por_id", "value");
-            consulta.petitions[0].add_item("id", id, "value");
-            List<ClientResponse> response = ExecuteOrThrow(consulta);
-            if (response[0].rowsCount == 0)
+            List<Dictionary<string, object>> response = Query("q_balance_obtener_integracion_por_id", new Dictionary<string, object> { { "id", id } }, "SRVSQL_MISC");
+            if (response.Count == 0)
             {
                 throw new KeyNotFoundException($"No existe la integración {id}.");
             }
-            Dictionary<string, object> integracion = response[0].rows[0];
+            Dictionary<string, object> integracion = response[0];
             DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(List<Linea>));
             List<Linea> lineas = (List<Linea>)deserializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(integracion["CONTENIDO"].ToString())));
 

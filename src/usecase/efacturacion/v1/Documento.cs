@@ -6,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using System.Xml.Linq;
-using domain.client.Helper;
 using domain.files;
 using static domain.client.Utils;
 
@@ -35,12 +34,7 @@ namespace usecase.efacturacion.v1
 
         protected List<Dictionary<string, object>> Consultar(string script)
         {
-            ClientRequest request = new ClientRequest { connectTo = "SRVSQL_FTE" };
-            request.petitions.Add(new ClientRequest.Petition());
-            request.petitions[0].add_item("script", script, "value");
-            request.petitions[0].add_item("emisor", id_emisor, "value");
-            request.petitions[0].add_item("comprobante", id_comprobante, "value");
-            return ExecuteOrThrow(request)[0].rows;
+            return Query(script, new Dictionary<string, object> { { "emisor", id_emisor }, { "comprobante", id_comprobante } }, "SRVSQL_FTE");
         }
 
         protected Dictionary<string, object> Emisor()
@@ -68,13 +62,7 @@ namespace usecase.efacturacion.v1
 
         protected void Actualizar(Dictionary<string, object> columnas)
         {
-            ClientRequest request = new ClientRequest { connectTo = "SRVSQL_FTE" };
-            request.petitions.Add(new ClientRequest.Petition { type = 2, table = "COMPROBANTE", condition = $"ID_EMISOR = {id_emisor} AND ID_COMPROBANTE = {id_comprobante}" });
-            foreach (KeyValuePair<string, object> columna in columnas)
-            {
-                request.petitions[0].add_item(columna.Key, columna.Value, "value");
-            }
-            ExecuteOrThrow(request);
+            Update("COMPROBANTE", $"ID_EMISOR = {id_emisor} AND ID_COMPROBANTE = {id_comprobante}", columnas, "SRVSQL_FTE");
         }
 
         protected static XElement E(XNamespace ns, string name, params object[] content)
@@ -114,7 +102,6 @@ namespace usecase.efacturacion.v1
             XmlDocument xml = new XmlDocument { PreserveWhitespace = true };
             xml.Load(ubl.CreateReader());
             SignedXml firma = new SignedXml(xml) { SigningKey = certificado.PrivateKey };
-            firma.Signature.Id = "SignatureSP";
             Reference referencia = new Reference("");
             referencia.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             firma.AddReference(referencia);

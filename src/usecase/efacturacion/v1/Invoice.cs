@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Configuration;
 using System.Net.Mail;
 using System.Xml.Linq;
-using domain.client.Helper;
 using domain.files;
 using QRCoder;
 using usecase.sunat.services.Helper;
@@ -147,12 +146,7 @@ namespace usecase.efacturacion.v1
 
         public ResultQR GenerarQRLocal(string empresa, string venta)
         {
-            ClientRequest request = new ClientRequest();
-            request.petitions.Add(new ClientRequest.Petition());
-            request.petitions[0].add_item("script", "q_efact_obtener_venta_local", "value");
-            request.petitions[0].add_item("empresa", empresa, "value");
-            request.petitions[0].add_item("venta", venta, "value");
-            return new ResultQR(ExecuteOrThrow(request)[0].rows[0]);
+            return new ResultQR(Query("q_efact_obtener_venta_local", new Dictionary<string, object> { { "empresa", empresa }, { "venta", venta } })[0]);
         }
     }
 }

@@ -1,4 +1,4 @@
-using domain.client.Helper;
+using System.Collections.Generic;
 using static domain.client.Utils;
 
 namespace usecase.solver.v1
@@ -7,10 +7,7 @@ namespace usecase.solver.v1
     {
         public static void ProcesarSincronizacionSolver()
         {
-            ClientRequest request = new ClientRequest();
-            request.petitions.Add(new ClientRequest.Petition());
-            request.petitions[0].add_item("script", "q_solver_sincronizar_ventas", "value");
-            ExecuteOrThrow(request);
+            Query("q_solver_sincronizar_ventas", new Dictionary<string, object>());
         }
     }
 }
