@@ -11,9 +11,12 @@ namespace domain.files
         {
             FileResult file = new FileResult { token = token ?? Guid.NewGuid().ToString(), nameFile = filename, length = bytes.Length, content = bytes };
             ClientRequest request = new ClientRequest { connectTo = "SRVSQL_FILE" };
-            request.petitions.Add(new ClientRequest.Petition());
-            request.petitions[0].add_item("script", "q_gbl_eliminar_w_archivo", "value");
-            request.petitions[0].add_item("token", file.token, "value");
+            if (token != null)
+            {
+                request.petitions.Add(new ClientRequest.Petition());
+                request.petitions[0].add_item("script", "q_gbl_eliminar_w_archivo", "value");
+                request.petitions[0].add_item("token", token, "value");
+            }
             ClientRequest.Petition archivo = new ClientRequest.Petition { type = 1, table = "W_ARCHIVO" };
             archivo.add_item("TOKEN", file.token, "value");
             archivo.add_item("NOMBRE", filename, "value");
