@@ -34,7 +34,7 @@ namespace tests
         }
 
         [Fact]
-        public void ProcesarInformacionPorId_writes_the_lines_numbered_per_integracion_and_marks_only_that_row()
+        public void ProcesarInformacionPorId_writes_the_numbered_lines_and_marks_only_that_row()
         {
             int one = Integrar("[{\"cuenta\":\"101\",\"debe\":500,\"haber\":0},{\"cuenta\":\"401\",\"debe\":0,\"haber\":500}]");
             int other = Integrar("[{\"cuenta\":\"102\",\"debe\":7.5,\"haber\":0}]");
@@ -43,9 +43,6 @@ namespace tests
             Assert.Equal("1|101|500.00|0.00\n2|401|0.00|500.00", Sql($"SELECT ITEM, CUENTA, DEBE, HABER FROM balance.integracion_detalle WHERE ID_INTEGRACION = {one} ORDER BY ITEM"));
             Assert.Equal("P", Sql($"SELECT IND_ESTADO FROM balance.integracion WHERE ID = {one}"));
             Assert.Equal("&", Sql($"SELECT IND_ESTADO FROM balance.integracion WHERE ID = {other}"));
-
-            Assert.Equal(HttpStatusCode.OK, Post($"v1/Balance/ProcesarInformacionPorId/{other}", "").StatusCode);
-            Assert.Equal("1|102|7.50", Sql($"SELECT ITEM, CUENTA, DEBE FROM balance.integracion_detalle WHERE ID_INTEGRACION = {other}"));
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace tests
         }
 
         [Fact]
-        public void Post_with_a_script_or_table_that_does_not_exist_answers_an_error_result()
+        public void Post_of_a_body_that_is_not_json_or_a_script_or_table_that_does_not_exist_answers_an_error_result()
         {
             HttpResponseMessage response = PostJson("api/Service", new
             {
@@ -68,6 +68,7 @@ namespace tests
             JsonElement errors = response.Json();
             Assert.Equal("no_existe", errors[0].GetProperty("origin").GetString());
             Assert.Contains("no_existe", errors[1].GetProperty("message").GetString());
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("api/Service", "not json").StatusCode);
         }
 
         [Fact]
@@ -145,6 +146,7 @@ namespace tests
             string text = PdfText(pdf.Bytes());
             Assert.Contains("Referencia: PDF1", text);
             Assert.Contains("(1  601  12.50  0.00)", text);
+            Assert.Equal(HttpStatusCode.InternalServerError, PostJson("api/Service/CreatePDFDocument", new { formato = "formato_balance_integracion", querys = new[] { new { name = "x", args = new[] { Item("script", "no_existe") } } } }).StatusCode);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Transactions;
 using domain.client.Helper;
 using static domain.client.Utils;
 
@@ -25,7 +26,11 @@ namespace domain.files
             archivo.add_item("DIRECTORIO", directory, "value");
             archivo.add_item("FEC_CREAC", DateTime.Now, "value");
             request.petitions.Add(archivo);
-            ExecuteOrThrow(request);
+            using (TransactionScope scope = new TransactionScope())
+            {
+                ExecuteOrThrow(request);
+                scope.Complete();
+            }
             return file;
         }
 

@@ -59,7 +59,7 @@ namespace services.mvc.api.Controllers
                 });
             }
 
-            if (request.errores.Count != 0)
+            if (errores.Count != 0 || request.errores.Count != 0)
             {
                 foreach (ClientResponse.ErrorClientResponse error in request.errores)
                 {
@@ -547,7 +547,7 @@ namespace services.mvc.api.Controllers
                         }
                     };
 
-                    List<ClientResponse> result = request.Execute();
+                    List<ClientResponse> result = domain.client.Utils.ExecuteOrThrow(request);
 
                     if (request.errores.Count == 0)
                     {

@@ -94,10 +94,12 @@ namespace domain.client.Helper
                         {
                             item.value = NextId(db, item);
                         }
-                        response.rowsCount = Command(db, $"INSERT INTO {table} ({string.Join(", ", items.Select(i => i.name))}) VALUES ({string.Join(", ", items.Select((i, n) => "@p" + n))})", items).ExecuteNonQuery();
+                        response.rowsCount = Command(db, $"INSERT INTO {Name(table)} ({string.Join(", ", items.Select(i => Name(i.name)))}) VALUES ({string.Join(", ", items.Select((i, n) => "@p" + n))})", items).ExecuteNonQuery();
                         break;
                     case 2:
-                        response.rowsCount = Command(db, $"UPDATE {table} SET {string.Join(", ", items.Select((i, n) => $"{i.name} = @p{n}"))} WHERE {condition}", items).ExecuteNonQuery();
+                        List<ItemPetition> keys = Regex.Split(condition ?? "", @"\s+and\s+", RegexOptions.IgnoreCase).Select(c => Regex.Match(c, @"^\s*(\w+)\s*=\s*'?(.*?)'?\s*$"))
+                            .Select(m => new ItemPetition { name = m.Groups[1].Value, value = m.Groups[2].Value.Replace("''", "'") }).ToList();
+                        response.rowsCount = Command(db, $"UPDATE {Name(table)} SET {string.Join(", ", items.Select((i, n) => $"{Name(i.name)} = @p{n}"))} WHERE {string.Join(" AND ", keys.Select((k, n) => $"{Name(k.name)} = @p{items.Count + n}"))}", items.Concat(keys).ToList()).ExecuteNonQuery();
                         break;
                 }
             }
@@ -139,8 +141,13 @@ namespace domain.client.Helper
                 string[] columns = Convert.ToString(item.action.args?.FirstOrDefault(a => a.name == "columns")?.value ?? "")
                     .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim()).ToArray();
                 List<ItemPetition> group = columns.Select(c => items.First(i => i.name == c)).ToList();
-                string where = columns.Length == 0 ? "" : " WHERE " + string.Join(" AND ", group.Select((g, n) => $"{g.name} = @p{n}"));
-                return Command(db, $"SELECT COALESCE(MAX({item.name}), 0) + 1 FROM {table}{where}", group).ExecuteScalar();
+                string where = columns.Length == 0 ? "" : " WHERE " + string.Join(" AND ", group.Select((g, n) => $"{Name(g.name)} = @p{n}"));
+                return Command(db, $"SELECT COALESCE(MAX({Name(item.name)}), 0) + 1 FROM {Name(table)}{where}", group).ExecuteScalar();
+            }
+
+            private static string Name(string name)
+            {
+                return Regex.IsMatch(name ?? "", @"^[A-Za-z_]\w*(\.[A-Za-z_]\w*)?\z") ? name : throw new ArgumentException($"Nombre no válido: {name}");
             }
 
             private static NpgsqlCommand Command(NpgsqlConnection db, string sql, List<ItemPetition> values)
