@@ -26,7 +26,7 @@ namespace services.mvc.api.Controllers
         [Route("api/Service")]
         public IHttpActionResult Get()
         {
-            return Json(new j<string>("error"));
+            return Json(new global.helper.Format.Format_JSON<string>("error"));
         }
 
         [Route("v1/Service")]
