@@ -27,9 +27,9 @@ namespace services.mvc.api.Controllers
                 var httpContent = Request.Content;
                 var jsonContent = httpContent.ReadAsStringAsync().Result;
 
-                var jsondeserializer = new DataContractJsonSerializer(typeof(Model.Balance.Integracion1));
+                var jsondeserializer = new DataContractJsonSerializer(typeof(Model.Balance.Integracion));
                 MemoryStream memStreamToBeDeserialized = new MemoryStream(Encoding.UTF8.GetBytes(jsonContent));
-                var oContent = (Model.Balance.Integracion1)jsondeserializer.ReadObject(memStreamToBeDeserialized);
+                var oContent = (Model.Balance.Integracion)jsondeserializer.ReadObject(memStreamToBeDeserialized);
 
                 ClientRequest s = new ClientRequest
                 {

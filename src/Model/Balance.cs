@@ -5,7 +5,7 @@ namespace services.mvc.api.Model
 {
     public class Balance
     {
-        public class Integracion1
+        public class Integracion
         {
             public string token = Guid.NewGuid().ToString().Substring(0, 35);
             public string data = "";
