@@ -146,10 +146,10 @@ namespace services.mvc.api.Controllers
             };
             var OResult = s.Execute();
 
-            result.Add("cabecera", ((List<Dictionary<String, object>>)OResult[3].rows)[0]);
-            result.Add("Listado", ((List<Dictionary<String, object>>)OResult[0].rows));
-            result.Add("Proceso", ((List<Dictionary<String, object>>)OResult[1].rows));
-            result.Add("Errores", ((List<Dictionary<String, object>>)OResult[2].rows));
+            result.Add("cabecera", OResult[3].rows[0]);
+            result.Add("Listado", OResult[0].rows);
+            result.Add("Proceso", OResult[1].rows);
+            result.Add("Errores", OResult[2].rows);
 
             var OProcess = ServiceFormats.CreateFormatPDF("formato_resumen_carga_archivos", "formato_proceso_1", result, "A4");
 

@@ -83,7 +83,6 @@ namespace services.mvc.api.Controllers
         public IHttpActionResult DataTables(string id)
         {
 
-            List<ClientResponse> result = new List<ClientResponse>();
             ClientRequest request = new ClientRequest();
             ClientRequest.Petition pet = new ClientRequest.Petition();
             Datatable grid = new Datatable();
@@ -108,7 +107,7 @@ namespace services.mvc.api.Controllers
             }
 
             request.petitions.Add(pet);
-            result = request.Execute();
+            List<ClientResponse> result = request.Execute();
             grid.draw = 1;
 
             grid.data = result[0].rows;
@@ -355,8 +354,7 @@ namespace services.mvc.api.Controllers
         [Route("api/Service/ViewFile/{id}")]
         public HttpResponseMessage ViewFile(string id)
         {
-            HttpResponseMessage result = null;
-            result = Request.CreateResponse(HttpStatusCode.OK);
+            HttpResponseMessage result = Request.CreateResponse(HttpStatusCode.OK);
             try
             {
                 domain.files.FileResult file = domain.files.ServiceFiles.Download(id);
@@ -371,7 +369,7 @@ namespace services.mvc.api.Controllers
 
                 result.Content = new ByteArrayContent(bytes);
 
-                var contentDisposition = default(ContentDispositionHeaderValue);
+                ContentDispositionHeaderValue contentDisposition;
                 if (ContentDispositionHeaderValue.TryParse("inline; filename=" + nameFile, out contentDisposition))
                 {
                     result.Content.Headers.ContentDisposition = contentDisposition;
@@ -413,8 +411,7 @@ namespace services.mvc.api.Controllers
         [Route("api/Service/DownloadFile/{id}")]
         public HttpResponseMessage DownloadFile(string id)
         {
-            HttpResponseMessage result = null;
-            result = Request.CreateResponse(HttpStatusCode.OK);
+            HttpResponseMessage result = Request.CreateResponse(HttpStatusCode.OK);
             try
             {
                 domain.files.FileResult file = domain.files.ServiceFiles.Download(id);
@@ -437,8 +434,7 @@ namespace services.mvc.api.Controllers
         [Route("api/Service/DownloadTemplate/{id}/{name?}/{empresa?}")]
         public HttpResponseMessage DownloadTemplate(string id, string name = "plantilla", string empresa = "")
         {
-            HttpResponseMessage result = null;
-            result = Request.CreateResponse(HttpStatusCode.OK);
+            HttpResponseMessage result = Request.CreateResponse(HttpStatusCode.OK);
             try
             {
                 if(name == null)
@@ -473,8 +469,7 @@ namespace services.mvc.api.Controllers
 
           
 
-            HttpResponseMessage result = null;
-            result = Request.CreateResponse(HttpStatusCode.OK);
+            HttpResponseMessage result = Request.CreateResponse(HttpStatusCode.OK);
 
             string namefile = "";
 
@@ -749,7 +744,7 @@ namespace services.mvc.api.Controllers
             {
                 usecase.sbs.v1.UI.SBS api = new usecase.sbs.v1.UI.SBS();
 
-                global::usecase.sbs.v1.ResultadoEN r = await api.TipoCambio(fecha_inicio, fecha_fin);
+                usecase.sbs.v1.ResultadoEN r = await api.TipoCambio(fecha_inicio, fecha_fin);
 
                 
 

@@ -69,15 +69,12 @@ namespace services.mvc.api.Controllers
         string fecha = response[0].rows[0]["FECHA"].ToString();
         string monto = response[0].rows[0]["MONTO"].ToString();
         Dictionary<string, object> data = ValidateInvoice.ValidarComprobante(ruc, ruc_cliente, tipo, serie, numero, fecha, monto);
-        string code = null;
-        string message = null;
-
-        code = data["dataCodCp"].ToString();
+        string code = data["dataCodCp"].ToString();
         if (data["dataCodCp"].ToString().Equals("99") || data["dataCodCp"].ToString().Equals("0"))
         {
           code = null;
         }
-        message = data["dataEstCp"].ToString();
+        string message = data["dataEstCp"].ToString();
         request = new ClientRequest()
         {
           connectTo = "SRVSQL_FTE",
