@@ -544,18 +544,15 @@ namespace services.mvc.api.Controllers
 
                     List<ClientResponse> result = domain.client.Utils.ExecuteOrThrow(request);
 
-                    if (request.errores.Count == 0)
+                    if (workType == "l")
                     {
-                        if (workType == "l")
+                        parametros[item.name] = result[0].rows;
+                    }
+                    if (workType == "d")
+                    {
+                        if (result[0].rowsCount != 0)
                         {
-                            parametros[item.name] = result[0].rows;
-                        }
-                        if (workType == "d")
-                        {
-                            if (result[0].rowsCount != 0)
-                            {
-                                parametros[item.name] = result[0].rows[0];
-                            }
+                            parametros[item.name] = result[0].rows[0];
                         }
                     }
                 }
